@@ -235,12 +235,14 @@ public class ServiceConfigs
         services.Configure<AwsServiceConfiguration>(configuration =>
         {
             configuration.Region = rootConfiguration["AppSettings:AwsRegion"];
+            configuration.ServiceUrl = rootConfiguration["AppSettings:AwsServiceUrl"];
         });
 
         services.Configure<cyvitix.services.email.Models.Configuration.EmailCredentialsConfiguration>(configuration =>
         {
             configuration.SendGridApiKey = rootConfiguration["AppSettings:EmailConfig:SendGridApiKey"];
             configuration.VoicemailNotification = rootConfiguration["AppSettings:EmailConfig:VoicemailNotification"];
+            configuration.SendGridHost = rootConfiguration["AppSettings:EmailConfig:SendGridHost"];
         });
 
         services.Configure<AuthenticationConfiguration>(configuration =>

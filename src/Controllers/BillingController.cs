@@ -141,6 +141,8 @@ public class BillingController : Controller
     {
         var query = new GetServiceDetailRecordsQuery()
         {
+            From = request.From,
+            To = request.To,
         };
 
         // The SDR flow mirrors the CDR flow: query, map errors, then build the CSV named after the

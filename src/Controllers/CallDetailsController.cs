@@ -141,8 +141,10 @@ public class CallDetailsController : Controller
 
         var result = await _mediator.Send(command).ConfigureAwait(false);
 
-        // The result is returned as 200 without checking IsError, so handler errors reach the
-        // client inside a 200 response.
+        if (result.IsError) {
+            return ProcessError(result);
+        }
+
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
         result.Data = result.Data;
         return Ok(result);
@@ -177,9 +179,12 @@ public class CallDetailsController : Controller
            Transcription = request.Transcription
         };
 
-        // As with finalize, IsError is not checked here, so any outcome is sent as 200 with
-        // HttpStatusCode set to OK.
         var result = await _mediator.Send(command).ConfigureAwait(false);
+
+        if (result.IsError) {
+            return ProcessError(result);
+        }
+
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
         result.Data = result.Data;
         return Ok(result);

@@ -1,0 +1,11 @@
+namespace cyvitix.beacon
+{
+    public interface IRPHttpClient
+    {
+    }
+
+    public class RPHttpClient : IRPHttpClient
+    {
+        public const string BeaconClientName = "Beacon";
+    }
+}

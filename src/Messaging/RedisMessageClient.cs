@@ -1,0 +1,10 @@
+namespace CYVITIX.Services.Messaging.Services
+{
+    public interface IRedisMessageClient
+    {
+    }
+
+    public class RedisMessageClient : IRedisMessageClient
+    {
+    }
+}
