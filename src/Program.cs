@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Diagnostics.HealthChecks;
+using Microsoft.AspNetCore.Mvc;
 using CYVITIX.Service.Datastore.Postgres;
 using cyvitix.services.core.Exceptions;
 using cyvitix.services.host.Configuration;
@@ -7,6 +8,7 @@ using cyvitix.services.host.Configuration;
 var builder = WebApplication.CreateBuilder(args);
 
 ServiceConfigs.ConfigureServices(builder.Services, builder.Configuration);
+builder.Services.Configure<MvcOptions>(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true);
 
 var app = builder.Build();
 
