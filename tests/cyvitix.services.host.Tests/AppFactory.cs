@@ -1,11 +1,6 @@
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using CYVITIX.Service.Datastore.Postgres;
-using CYVITIX.Service.Datastore.Postgres.DomainModels;
 
 namespace cyvitix.services.host.Tests;
 
@@ -15,6 +10,40 @@ public class AppFactory : WebApplicationFactory<Program>
     private static readonly HttpClient StandInClient = new() { BaseAddress = new Uri(StandIn) };
 
     public static string NewTenant() => "t" + Guid.NewGuid().ToString("N")[..12];
+
+    public static string NewNumber() => "+44113" + Random.Shared.Next(1000000, 9999999);
+
+    public async Task<Tenant> SeedTenantAsync()
+    {
+        var code = NewTenant();
+        var client = await SeedClientAsync(code);
+        var ann = await SeedAsync(new User { TenantCode = code, FirstName = "Ann", LastName = "Lee", Email = "ann@acme.test", PhoneNumber = NewNumber(), IsAvailable = true });
+        var bob = await SeedAsync(new User { TenantCode = code, FirstName = "Bob", LastName = "Ray", Email = "bob@acme.test", PhoneNumber = NewNumber(), DivertingNumber = "+447700900123" });
+        var team = await SeedAsync(new Team
+        {
+            TenantCode = code, Name = "Sales", UserIds = { ann.Id, bob.Id }, RouteCode = "1", IsHuntGroupEnabled = true, WaitMusicUrl = "http://music.test/wait.mp3"
+        });
+        var settings = await SeedAsync(new TenantSettings
+        {
+            TenantCode = code, VoicemailGreeting = "Please leave a message.", HoldMusicUrl = "http://music.test/hold.mp3", BlockedNumbers = { "+447700900666" },
+            SmtpHost = "127.0.0.1", SmtpPort = 1025
+        });
+        var tenant = new Tenant(code, client, ann, bob, team, settings, NewNumber(), NewNumber(), NewNumber());
+        await SeedAsync(new PhoneNumber { TenantCode = code, Number = tenant.AnnNumber, UserId = ann.Id, PostalCode = "LS1 1AA" });
+        await SeedAsync(new PhoneNumber { TenantCode = code, Number = tenant.BobNumber, UserId = bob.Id, PostalCode = "LS2 2BB" });
+        await SeedAsync(new PhoneNumber { TenantCode = code, Number = tenant.TeamNumber, TeamId = team.Id });
+        return tenant;
+    }
+
+    public Task<CallRecord> SeedCallAsync(Tenant tenant, Action<CallRecord>? shape = null)
+    {
+        var callRecord = new CallRecord { TenantCode = tenant.Code, RemoteId = "CA" + Guid.NewGuid().ToString("N"), From = "+447700900777", To = tenant.AnnNumber, UserId = tenant.Ann.Id };
+        shape?.Invoke(callRecord);
+        return SeedAsync(callRecord);
+    }
+
+    public static Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, params (string Key, string Value)[] fields) =>
+        client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Key, f.Value))));
 
     public async Task<HttpClient> ClientAsync(string tenantCode, string userId = "user-1", string clientId = "web")
     {
@@ -42,6 +71,14 @@ public class AppFactory : WebApplicationFactory<Program>
         return entity;
     }
 
+    public async Task UpdateAsync<T>(string id, Action<T> update) where T : BaseEntity
+    {
+        using var scope = Services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<CyvitixDbContext>();
+        update((await context.Set<T>().FindAsync(id))!);
+        await context.SaveChangesAsync();
+    }
+
     public async Task<T?> FindAsync<T>(string id) where T : BaseEntity
     {
         using var scope = Services.CreateScope();
@@ -62,6 +99,8 @@ public class AppFactory : WebApplicationFactory<Program>
     public static async Task<JsonNode> JsonAsync(HttpResponseMessage response) =>
         JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
 }
+
+public record Tenant(string Code, Client Client, User Ann, User Bob, Team Team, TenantSettings Settings, string AnnNumber, string BobNumber, string TeamNumber);
 
 [CollectionDefinition(nameof(AppCollection))]
 public class AppCollection : ICollectionFixture<AppFactory>

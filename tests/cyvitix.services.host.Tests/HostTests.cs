@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace cyvitix.services.host.Tests;
 
 [Collection(nameof(AppCollection))]
