@@ -92,7 +92,7 @@ public class AppFactory : WebApplicationFactory<Program>
     });
 
     public static async Task<JsonArray> StandInReceivedAsync(string what) =>
-        (await StandInClient.GetFromJsonAsync<JsonArray>($"/stand-in/{what}"))!;
+        JsonNode.Parse(await StandInClient.GetStringAsync($"/stand-in/{what}"))!.AsArray();
 
     public static Task PostToStandInAsync(string what, object item) => StandInClient.PostAsJsonAsync($"/stand-in/{what}", item);
 
