@@ -47,13 +47,7 @@ namespace cyvitix.services.core.Models.Context
     {
         string? TenantCode { get; }
 
-        string? Token { get; }
-
-        string? CorrelationId { get; }
-
         string UserId { get; }
-
-        string? ClientId { get; }
     }
 
     public class RequestContext : IRequestContext

@@ -12,29 +12,50 @@ namespace cyvitix.services.call.HoldCallFeature
     {
     }
 
-    public static class CallLegs
+    public abstract class CallLegHandler
     {
-        public static Task<CallLegResponse> RedirectOtherPartyAsync(this IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork,
-            ICallTransferService callTransferService, string? tenantCode, string? callRecordId, Func<CallRecord, string> url, Action<CallRecord> update) =>
-            callRecordRepository.UpdateWithCallAsync<CallLegResponse>(unitOfWork, tenantCode, callRecordId, ErrorCodes.ValidationError, async callRecord =>
-            {
-                if (string.IsNullOrEmpty(callRecord.ChildRemoteId))
-                {
-                    return Response.Fail<CallLegResponse>(ErrorCodes.ValidationError, "The call has no other party's leg yet.");
-                }
+        protected CallLegHandler(IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork, ICallTransferService callTransferService,
+            ICallVoiceTwilioService callVoiceTwilioService, IRequestContext requestContext)
+        {
+            CallRecordRepository = callRecordRepository;
+            UnitOfWork = unitOfWork;
+            CallTransferService = callTransferService;
+            CallVoiceTwilioService = callVoiceTwilioService;
+            RequestContext = requestContext;
+        }
 
-                try
-                {
-                    await callTransferService.RedirectAsync(tenantCode, callRecord.ChildRemoteId, url(callRecord)).ConfigureAwait(false);
-                }
-                catch (global::Twilio.Exceptions.TwilioException exception)
-                {
-                    return Response.Fail<CallLegResponse>(ErrorCodes.UnknownError, exception.Message);
-                }
+        protected IEntityRepository<CallRecord> CallRecordRepository { get; }
+        protected IUnitOfWork UnitOfWork { get; }
+        protected ICallTransferService CallTransferService { get; }
+        protected ICallVoiceTwilioService CallVoiceTwilioService { get; }
+        protected IRequestContext RequestContext { get; }
 
-                update(callRecord);
-                return (CallLegResponse?)null;
-            });
+        protected Task<CallLegResponse> ControlAsync(string? callRecordId, bool needsOtherParty, Func<CallRecord, Task> control, Action<CallRecord> update) =>
+            CallRecordRepository.UpdateWithCallAsync<CallLegResponse>(UnitOfWork, RequestContext.TenantCode, callRecordId, ErrorCodes.ValidationError,
+                async callRecord =>
+                {
+                    if (needsOtherParty && string.IsNullOrEmpty(callRecord.ChildRemoteId))
+                    {
+                        return Response.Fail<CallLegResponse>(ErrorCodes.ValidationError, "The call has no other party's leg yet.");
+                    }
+
+                    try
+                    {
+                        await control(callRecord).ConfigureAwait(false);
+                    }
+                    catch (global::Twilio.Exceptions.TwilioException exception)
+                    {
+                        return Response.Fail<CallLegResponse>(ErrorCodes.UnknownError, exception.Message);
+                    }
+
+                    update(callRecord);
+                    return null;
+                });
+
+        protected Task<CallLegResponse> RedirectOtherPartyAsync(string? callRecordId, string path, Func<CallRecord, Dictionary<string, string?>> query,
+            Action<CallRecord> update) =>
+            ControlAsync(callRecordId, true, callRecord => CallTransferService.RedirectAsync(RequestContext.TenantCode, callRecord.ChildRemoteId!,
+                CallVoiceTwilioService.CallbackUrl(path, query(callRecord))), update);
     }
 }
 
@@ -48,38 +69,17 @@ namespace cyvitix.services.call.HoldCallFeature.CallHangup
     {
     }
 
-    public class CallHangupHandler : IRequestHandler<CallHangupCommand, CallLegResponse>
+    public class CallHangupHandler : CallLegHandler, IRequestHandler<CallHangupCommand, CallLegResponse>
     {
-        private readonly IEntityRepository<CallRecord> _callRecordRepository;
-        private readonly IUnitOfWork _unitOfWork;
-        private readonly ICallTransferService _callTransferService;
-        private readonly IRequestContext _requestContext;
-
         public CallHangupHandler(IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork, ICallTransferService callTransferService,
-            IRequestContext requestContext)
+            ICallVoiceTwilioService callVoiceTwilioService, IRequestContext requestContext)
+            : base(callRecordRepository, unitOfWork, callTransferService, callVoiceTwilioService, requestContext)
         {
-            _callRecordRepository = callRecordRepository;
-            _unitOfWork = unitOfWork;
-            _callTransferService = callTransferService;
-            _requestContext = requestContext;
         }
 
         public Task<CallLegResponse> Handle(CallHangupCommand request, CancellationToken cancellationToken) =>
-            _callRecordRepository.UpdateWithCallAsync<CallLegResponse>(_unitOfWork, _requestContext.TenantCode, request.CallRecordId, ErrorCodes.ValidationError,
-                async callRecord =>
-                {
-                    try
-                    {
-                        await _callTransferService.HangUpAsync(_requestContext.TenantCode, callRecord.RemoteId!).ConfigureAwait(false);
-                    }
-                    catch (global::Twilio.Exceptions.TwilioException exception)
-                    {
-                        return Response.Fail<CallLegResponse>(ErrorCodes.UnknownError, exception.Message);
-                    }
-
-                    callRecord.Status = CallStatuses.Completed;
-                    return (CallLegResponse?)null;
-                });
+            ControlAsync(request.CallRecordId, false, callRecord => CallTransferService.HangUpAsync(RequestContext.TenantCode, callRecord.RemoteId!),
+                callRecord => callRecord.Status = CallStatuses.Completed);
     }
 }
 
@@ -93,27 +93,16 @@ namespace cyvitix.services.call.HoldCallFeature.Hold
     {
     }
 
-    public class CallHoldHandler : IRequestHandler<CallHoldCommand, CallLegResponse>
+    public class CallHoldHandler : CallLegHandler, IRequestHandler<CallHoldCommand, CallLegResponse>
     {
-        private readonly IEntityRepository<CallRecord> _callRecordRepository;
-        private readonly IUnitOfWork _unitOfWork;
-        private readonly ICallTransferService _callTransferService;
-        private readonly ICallVoiceTwilioService _callVoiceTwilioService;
-        private readonly IRequestContext _requestContext;
-
         public CallHoldHandler(IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork, ICallTransferService callTransferService,
             ICallVoiceTwilioService callVoiceTwilioService, IRequestContext requestContext)
+            : base(callRecordRepository, unitOfWork, callTransferService, callVoiceTwilioService, requestContext)
         {
-            _callRecordRepository = callRecordRepository;
-            _unitOfWork = unitOfWork;
-            _callTransferService = callTransferService;
-            _callVoiceTwilioService = callVoiceTwilioService;
-            _requestContext = requestContext;
         }
 
         public Task<CallLegResponse> Handle(CallHoldCommand request, CancellationToken cancellationToken) =>
-            _callRecordRepository.RedirectOtherPartyAsync(_unitOfWork, _callTransferService, _requestContext.TenantCode, request.CallRecordId,
-                callRecord => _callVoiceTwilioService.CallbackUrl("twilio/call/hold", new Dictionary<string, string?> { ["callRecordId"] = callRecord.Id }),
+            RedirectOtherPartyAsync(request.CallRecordId, "twilio/call/hold", callRecord => new() { ["callRecordId"] = callRecord.Id },
                 callRecord => callRecord.IsOnHold = true);
     }
 }
@@ -128,30 +117,18 @@ namespace cyvitix.services.call.HoldCallFeature.Resume
     {
     }
 
-    public class CallReconnectHandler : IRequestHandler<CallResumeCommand, CallLegResponse>
+    public class CallReconnectHandler : CallLegHandler, IRequestHandler<CallResumeCommand, CallLegResponse>
     {
-        private readonly IEntityRepository<CallRecord> _callRecordRepository;
-        private readonly IUnitOfWork _unitOfWork;
-        private readonly ICallTransferService _callTransferService;
-        private readonly ICallVoiceTwilioService _callVoiceTwilioService;
-        private readonly IRequestContext _requestContext;
-
         public CallReconnectHandler(IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork, ICallTransferService callTransferService,
             ICallVoiceTwilioService callVoiceTwilioService, IRequestContext requestContext)
+            : base(callRecordRepository, unitOfWork, callTransferService, callVoiceTwilioService, requestContext)
         {
-            _callRecordRepository = callRecordRepository;
-            _unitOfWork = unitOfWork;
-            _callTransferService = callTransferService;
-            _callVoiceTwilioService = callVoiceTwilioService;
-            _requestContext = requestContext;
         }
 
         public Task<CallLegResponse> Handle(CallResumeCommand request, CancellationToken cancellationToken) =>
-            _callRecordRepository.RedirectOtherPartyAsync(_unitOfWork, _callTransferService, _requestContext.TenantCode, request.CallRecordId,
-                callRecord => _callVoiceTwilioService.CallbackUrl("twilio/call/reconnect", new Dictionary<string, string?>
-                {
-                    ["userId"] = callRecord.UserId, ["tenantCode"] = callRecord.TenantCode, ["callRecordId"] = callRecord.Id
-                }),
-                callRecord => callRecord.IsOnHold = false);
+            RedirectOtherPartyAsync(request.CallRecordId, "twilio/call/reconnect", callRecord => new()
+            {
+                ["userId"] = callRecord.UserId, ["tenantCode"] = callRecord.TenantCode, ["callRecordId"] = callRecord.Id
+            }, callRecord => callRecord.IsOnHold = false);
     }
 }
