@@ -21,7 +21,7 @@ using (var scope = app.Services.CreateScope())
 app.UseExceptionHandler(errorApp => errorApp.Run(context =>
 {
     var exception = context.Features.Get<IExceptionHandlerFeature>()?.Error;
-    context.Response.StatusCode = exception is UnauthorizedException || exception?.InnerException is UnauthorizedException
+    context.Response.StatusCode = exception is UnauthorizedException
         ? StatusCodes.Status401Unauthorized
         : StatusCodes.Status500InternalServerError;
     return Task.CompletedTask;

@@ -33,9 +33,6 @@ namespace cyvitix.services.call
 
     public static class CallRecordRepositoryExtensions
     {
-        public static Task<CallRecord?> FindAsync(this IEntityRepository<CallRecord> repository, string? tenantCode, string? callRecordId) =>
-            repository.GetFirstOrDefaultAsync(c => c.Id == callRecordId && c.TenantCode == tenantCode && c.IsDeleted == false);
-
         public static Task<TResponse> UpdateAsync<TResponse>(this IEntityRepository<CallRecord> repository, IUnitOfWork unitOfWork,
             string? tenantCode, string? callRecordId, ErrorCodes notFoundCode, Func<CallRecord, TResponse?> update)
             where TResponse : Response<CallRecord>, new() =>
@@ -45,7 +42,7 @@ namespace cyvitix.services.call
             string? tenantCode, string? callRecordId, ErrorCodes notFoundCode, Func<CallRecord, Task<TResponse?>> update)
             where TResponse : Response<CallRecord>, new()
         {
-            var callRecord = await repository.FindAsync(tenantCode, callRecordId).ConfigureAwait(false);
+            var callRecord = await repository.FindByIdAsync(tenantCode, callRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<TResponse>(notFoundCode, $"Call record {callRecordId} was not found.");

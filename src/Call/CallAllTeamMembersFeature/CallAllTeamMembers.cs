@@ -24,7 +24,7 @@ namespace cyvitix.services.call.CallAllTeamMembersFeature
 
         public async Task<CallRouteResponse> Handle(CallAllTeamMembersCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             return await _mediator.Send(new CallRouteQuery
             {
                 TenantCode = request.TenantCode,

@@ -38,7 +38,7 @@ namespace cyvitix.services.call.CallDequeuedFeature
 
         public async Task<CallDequeuedResponse> Handle(CallDequeuedCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<CallDequeuedResponse>(ErrorCodes.DataNotFound, $"Call record {request.CallRecordId} was not found.");

@@ -24,7 +24,7 @@ namespace cyvitix.services.call.CallDetailsFeature
         public async Task<CallDetailsResponse> Handle(CallDetailsQuery request, CancellationToken cancellationToken)
         {
             var tenantCode = _requestContext.TenantCode;
-            var callRecord = await _callRecordRepository.FindAsync(tenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(tenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return new CallDetailsResponse();

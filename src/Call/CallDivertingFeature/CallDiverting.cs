@@ -41,7 +41,7 @@ namespace cyvitix.services.call.CallDivertingFeature
                 return new CallDivertingResponse { Data = await _callVoiceTwilioService.GetHangUpTwilmlAsync().ConfigureAwait(false) };
             }
 
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<CallDivertingResponse>(ErrorCodes.DataNotFound, $"Call record {request.CallRecordId} was not found.");

@@ -1,5 +1,3 @@
-using cyvitix.services.call.CallListFeature.GetCallListById;
-
 namespace cyvitix.services.call.CallListFeature.GetCallListById
 {
     public class GetCallListByIdQuery : IRequest<GetCallListByIdResponse>
@@ -24,17 +22,11 @@ namespace cyvitix.services.call.CallListFeature.GetCallListById
 
         public async Task<GetCallListByIdResponse> Handle(GetCallListByIdQuery request, CancellationToken cancellationToken)
         {
-            var callList = await _callListRepository.FindAsync(_requestContext.TenantCode, request.CallListId).ConfigureAwait(false);
+            var callList = await _callListRepository.FindByIdAsync(_requestContext.TenantCode, request.CallListId).ConfigureAwait(false);
             return callList == null
                 ? Response.Fail<GetCallListByIdResponse>(ErrorCodes.DataNotFound, $"Call list {request.CallListId} was not found.")
                 : new GetCallListByIdResponse { Data = callList };
         }
-    }
-
-    public static class CallListRepositoryExtensions
-    {
-        public static Task<CallList?> FindAsync(this IEntityRepository<CallList> repository, string? tenantCode, string? callListId) =>
-            repository.GetFirstOrDefaultAsync(c => c.Id == callListId && c.TenantCode == tenantCode && c.IsDeleted == false);
     }
 }
 
@@ -200,7 +192,7 @@ namespace cyvitix.services.call.CallListFeature.UpdateCallList
 
         public async Task<UpdateCallListResponse> Handle(UpdateCallListCommand request, CancellationToken cancellationToken)
         {
-            var callList = await _callListRepository.FindAsync(_requestContext.TenantCode, request.Id).ConfigureAwait(false);
+            var callList = await _callListRepository.FindByIdAsync(_requestContext.TenantCode, request.Id).ConfigureAwait(false);
             if (callList == null)
             {
                 return Response.Fail<UpdateCallListResponse>(ErrorCodes.DataNotFound, $"Call list {request.Id} was not found.");
@@ -248,7 +240,7 @@ namespace cyvitix.services.call.CallListFeature.UpdateCallListWithContacts
 
         public async Task<UpdateCallListWithContactsResponse> Handle(UpdateCallListWithContactsCommand request, CancellationToken cancellationToken)
         {
-            var callList = await _callListRepository.FindAsync(_requestContext.TenantCode, request.Id).ConfigureAwait(false);
+            var callList = await _callListRepository.FindByIdAsync(_requestContext.TenantCode, request.Id).ConfigureAwait(false);
             if (callList == null)
             {
                 return Response.Fail<UpdateCallListWithContactsResponse>(ErrorCodes.DataNotFound, $"Call list {request.Id} was not found.");

@@ -45,7 +45,7 @@ namespace cyvitix.services.call.CallOpenAISummaryFeature
 
         public async Task<CallOpenAISummaryResponse> Handle(CallOpenAISummaryCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<CallOpenAISummaryResponse>(ErrorCodes.CallRecordNotFound, $"Call record {request.CallRecordId} was not found.");

@@ -55,7 +55,7 @@ namespace cyvitix.services.call.CallRecordingFeature.AddRecordingDetailsFeature
         public async Task<CallRecordingResponse> Handle(CallRecordingCommand request, CancellationToken cancellationToken)
         {
             var tenantCode = _requestContext.TenantCode;
-            var callRecord = await _callRecordRepository.FindAsync(tenantCode, request.CallRecordId).ConfigureAwait(false)
+            var callRecord = await _callRecordRepository.FindByIdAsync(tenantCode, request.CallRecordId).ConfigureAwait(false)
                 ?? await _callRecordRepository.GetFirstOrDefaultAsync(c =>
                     c.TenantCode == tenantCode && c.IsDeleted == false && c.RemoteId == request.CallRemoteId).ConfigureAwait(false);
             if (callRecord == null)
@@ -128,7 +128,7 @@ namespace cyvitix.services.call.CallRecordingExecutor
 
         public async Task<CallRecordingExecutorResponse> Handle(CallRecordingExecutorCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<CallRecordingExecutorResponse>(ErrorCodes.RECORD_NOT_FOUND, $"Call record {request.CallRecordId} was not found.");

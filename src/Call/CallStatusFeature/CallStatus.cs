@@ -66,7 +66,7 @@ namespace cyvitix.services.call.CallStatusFeature
         {
             var tenantCode = request.TenantCode ?? _requestContext.TenantCode;
             var progress = request.CallProgressEvent;
-            var callRecord = await _callRecordRepository.FindAsync(tenantCode, request.CallRecordId).ConfigureAwait(false)
+            var callRecord = await _callRecordRepository.FindByIdAsync(tenantCode, request.CallRecordId).ConfigureAwait(false)
                 ?? await _callRecordRepository.GetFirstOrDefaultAsync(c => c.TenantCode == tenantCode && c.IsDeleted == false
                     && (c.RemoteId == progress.CallSid || c.RemoteId == progress.ParentCallSid)).ConfigureAwait(false);
             if (callRecord == null)

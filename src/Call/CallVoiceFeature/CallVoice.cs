@@ -51,7 +51,7 @@ namespace cyvitix.services.call.CallVoiceFeature
                 return Response.Fail<CallVoiceResponse>(ErrorCodes.ValidationError, "Tenant code and number to dial are required.");
             }
 
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false)
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false)
                 ?? await _callRecordRepository.AddAsync(new CallRecord { TenantCode = request.TenantCode }).ConfigureAwait(false);
             callRecord.RemoteId = request.CallSid;
             callRecord.From = request.From;

@@ -22,7 +22,7 @@ namespace cyvitix.services.call.GetCoachingTipsFeature
 
         public async Task<GetCoachingTipsResponse> Handle(GetCoachingTipsCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
             return callRecord == null
                 ? Response.Fail<GetCoachingTipsResponse>(ErrorCodes.CallRecordNotFound, $"Call record {request.CallRecordId} was not found.")
                 : new GetCoachingTipsResponse { Data = callRecord.Transcriptions };

@@ -37,7 +37,7 @@ namespace cyvitix.services.call.HotTransfer.ConferenceDialToAgentFeature
 
         public async Task<ConferenceDialToAgentResponse> Handle(ConferenceDialToAgentCommand request, CancellationToken cancellationToken)
         {
-            var previous = await _callRecordRepository.FindAsync(request.TenantCode, request.PreviousCallRecordId).ConfigureAwait(false);
+            var previous = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.PreviousCallRecordId).ConfigureAwait(false);
             if (previous == null)
             {
                 return Response.Fail<ConferenceDialToAgentResponse>(ErrorCodes.DataNotFound, $"Call record {request.PreviousCallRecordId} was not found.");

@@ -13,7 +13,7 @@ namespace cyvitix.services.call.HotTransfer.WarmTransferFeature
         public static async Task<ConferenceContactResponse> SetHoldAsync(IEntityRepository<CallRecord> callRecordRepository, IUnitOfWork unitOfWork,
             ICallTransferService callTransferService, string? tenantCode, string? callRecordId, bool hold)
         {
-            var callRecord = await callRecordRepository.FindAsync(tenantCode, callRecordId).ConfigureAwait(false);
+            var callRecord = await callRecordRepository.FindByIdAsync(tenantCode, callRecordId).ConfigureAwait(false);
             if (callRecord?.ConferenceSid == null || callRecord.ChildRemoteId == null)
             {
                 return Response.Fail<ConferenceContactResponse>(ErrorCodes.ValidationError, $"Call record {callRecordId} has no conference contact.");
@@ -123,7 +123,7 @@ namespace cyvitix.services.call.HotTransfer.ReconnectContactToConference
 
         public async Task<ConferenceContactResponse> Handle(ReconnectContactToConferenceCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await CallRecordRepository.FindAsync(RequestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await CallRecordRepository.FindByIdAsync(RequestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord?.PreviousCallRecordId != request.PreviousCallRecordId)
             {
                 return Response.Fail<ConferenceContactResponse>(ErrorCodes.ValidationError,
@@ -172,7 +172,7 @@ namespace cyvitix.services.call.HotTransfer.DialToNewAgent
         public async Task<DialToNewAgentResponse> Handle(DialToNewAgentCommand request, CancellationToken cancellationToken)
         {
             var tenantCode = _requestContext.TenantCode;
-            var callRecord = await _callRecordRepository.FindAsync(tenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(tenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord?.ConferenceSid == null || string.IsNullOrEmpty(request.NewAgentId))
             {
                 return Response.Fail<DialToNewAgentResponse>(ErrorCodes.ValidationError, $"Call record {request.CallRecordId} is not in a conference.");

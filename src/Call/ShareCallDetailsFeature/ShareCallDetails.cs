@@ -42,7 +42,7 @@ namespace cyvitix.services.call.ShareCallDetailsFeature.CreateSharingRequest
 
         public async Task<CreateSharingRequestResponse> Handle(CreateSharingRequestCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(_requestContext.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null || request.ExpiryDate <= _timeProvider.UtcNow)
             {
                 return Response.Fail<CreateSharingRequestResponse>(ErrorCodes.BadRequest, "An existing call record and a future expiry date are required.");
@@ -131,7 +131,7 @@ namespace cyvitix.services.call.ShareCallDetailsFeature.GetSharedCallDetails
                 }
             }
 
-            var callRecord = await _callRecordRepository.FindAsync(callShare.TenantCode, callShare.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(callShare.TenantCode, callShare.CallRecordId).ConfigureAwait(false);
             return callRecord == null
                 ? Response.Fail<RequestSharedCallDetailsResponse>(ErrorCodes.BadRequest, "The shared call no longer exists.")
                 : new RequestSharedCallDetailsResponse { Data = callRecord };

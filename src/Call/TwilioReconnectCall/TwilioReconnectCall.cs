@@ -43,7 +43,7 @@ namespace cyvitix.services.call.TwilioReconnectCall
 
         public async Task<TwilioReconnectCallResponse> Handle(TwilioReconnectCallCommand request, CancellationToken cancellationToken)
         {
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<TwilioReconnectCallResponse>(ErrorCodes.DataNotFound, $"Call record {request.CallRecordId} was not found.");

@@ -54,7 +54,7 @@ namespace cyvitix.services.call.VoicemailCallFeature
                 return new VoicemailResponse { Data = await _callVoiceTwilioService.GetHangUpTwilmlAsync().ConfigureAwait(false) };
             }
 
-            var callRecord = await _callRecordRepository.FindAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
+            var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
             if (callRecord == null)
             {
                 return Response.Fail<VoicemailResponse>(ErrorCodes.DataNotFound, $"Call record {request.CallRecordId} was not found.");
