@@ -27,6 +27,21 @@ namespace cyvitix.services.billing.Services
 
         public decimal GetServiceCharge(decimal price, decimal clientMarkupInDollar) => price + clientMarkupInDollar;
     }
+
+    public static class BillingPeriod
+    {
+        public static async Task<(Client? Client, TResponse? Failure)> ClientForAsync<TResponse>(IClientCacheService clientCacheService, string? tenantCode,
+            DateTime from, DateTime to) where TResponse : Response, new()
+        {
+            if (from > to)
+            {
+                return (null, Response.Fail<TResponse>(ErrorCodes.Functional, "From must not be after To."));
+            }
+
+            var client = await clientCacheService.GetClientAsync(tenantCode).ConfigureAwait(false);
+            return client == null ? (null, Response.Fail<TResponse>(ErrorCodes.HASNotFound, $"No client for tenant {tenantCode}.")) : (client, null);
+        }
+    }
 }
 
 namespace cyvitix.services.billing.GetCallRecordsFeature
@@ -74,16 +89,12 @@ namespace cyvitix.services.billing.GetCallRecordsFeature
 
         public async Task<GetCallRecordsResponse> Handle(GetCallRecordsQuery request, CancellationToken cancellationToken)
         {
-            if (request.From > request.To)
-            {
-                return Response.Fail<GetCallRecordsResponse>(ErrorCodes.Functional, "From must not be after To.");
-            }
-
             var tenantCode = _requestContext.TenantCode;
-            var client = await _clientCacheService.GetClientAsync(tenantCode).ConfigureAwait(false);
-            if (client == null)
+            var (client, failure) = await BillingPeriod.ClientForAsync<GetCallRecordsResponse>(_clientCacheService, tenantCode, request.From, request.To)
+                .ConfigureAwait(false);
+            if (failure != null)
             {
-                return Response.Fail<GetCallRecordsResponse>(ErrorCodes.HASNotFound, $"No client for tenant {tenantCode}.");
+                return failure;
             }
 
             var from = DateTime.SpecifyKind(request.From, DateTimeKind.Utc);
@@ -100,7 +111,7 @@ namespace cyvitix.services.billing.GetCallRecordsFeature
                     To = c.To,
                     CallType = c.CallType.ToString(),
                     DurationInSeconds = c.DurationInSeconds,
-                    Charge = _billingEngineService.GetCallCharge(c.DurationInSeconds, client.CostMarkupInDollar)
+                    Charge = _billingEngineService.GetCallCharge(c.DurationInSeconds, client!.CostMarkupInDollar)
                 }).ToList()
             };
         }
@@ -154,16 +165,12 @@ namespace cyvitix.services.billing.GetServiceDetailRecordsFeature
 
         public async Task<GetServiceDetailRecordsResponse> Handle(GetServiceDetailRecordsQuery request, CancellationToken cancellationToken)
         {
-            if (request.From > request.To)
-            {
-                return Response.Fail<GetServiceDetailRecordsResponse>(ErrorCodes.Functional, "From must not be after To.");
-            }
-
             var tenantCode = _requestContext.TenantCode;
-            var client = await _clientCacheService.GetClientAsync(tenantCode).ConfigureAwait(false);
-            if (client == null)
+            var (client, failure) = await BillingPeriod.ClientForAsync<GetServiceDetailRecordsResponse>(_clientCacheService, tenantCode, request.From, request.To)
+                .ConfigureAwait(false);
+            if (failure != null)
             {
-                return Response.Fail<GetServiceDetailRecordsResponse>(ErrorCodes.HASNotFound, $"No client for tenant {tenantCode}.");
+                return failure;
             }
 
             try
@@ -181,7 +188,7 @@ namespace cyvitix.services.billing.GetServiceDetailRecordsFeature
                         EndDate = u.EndDate,
                         Price = u.Price ?? 0,
                         PriceUnit = u.PriceUnit,
-                        Charge = _billingEngineService.GetServiceCharge(u.Price ?? 0, client.CostMarkupInDollar)
+                        Charge = _billingEngineService.GetServiceCharge(u.Price ?? 0, client!.CostMarkupInDollar)
                     }).ToList()
                 };
             }

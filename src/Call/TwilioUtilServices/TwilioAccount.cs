@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Options;
+using Twilio.Clients;
 using CYVITIX.Service.Datastore.Postgres.Services.Cache;
 using cyvitix.services.call.CallRecordingFeature;
 using cyvitix.services.call.Models;
@@ -20,6 +21,35 @@ namespace cyvitix.services.call.Models
         public string? Name { get; set; }
     }
 
+    public abstract class TwilioAccountHandler
+    {
+        private readonly IClientCacheService _clientCacheService;
+        private readonly TwilioConfiguration _twilioConfiguration;
+        private readonly IRequestContext _requestContext;
+
+        protected TwilioAccountHandler(IClientCacheService clientCacheService, IOptions<TwilioConfiguration> twilioConfiguration, IRequestContext requestContext)
+        {
+            _clientCacheService = clientCacheService;
+            _twilioConfiguration = twilioConfiguration.Value;
+            _requestContext = requestContext;
+        }
+
+        protected async Task<TResponse> ReadAsync<TResponse, TItem>(Func<ITwilioRestClient, Task<List<TItem>>> read)
+            where TResponse : Response<List<TItem>>, new()
+        {
+            try
+            {
+                var client = await TwilioRestClientBuilder.BuildAsync(_clientCacheService, _twilioConfiguration, _requestContext.TenantCode)
+                    .ConfigureAwait(false);
+                return new TResponse { Data = await read(client).ConfigureAwait(false) };
+            }
+            catch (Twilio.Exceptions.TwilioException exception)
+            {
+                return exception.ToResponse<TResponse>();
+            }
+        }
+    }
+
     public class ContactDetails
     {
         public string? RemoteId { get; set; }
@@ -39,38 +69,17 @@ namespace cyvitix.services.call.TwilioUtilServices.TwilioActivePhoneNumbersFeatu
     {
     }
 
-    public class TwilioActivePhoneNumbersHandler : IRequestHandler<TwilioActivePhoneNumbersCommand, TwilioActivePhoneNumbersResponse>
+    public class TwilioActivePhoneNumbersHandler : TwilioAccountHandler, IRequestHandler<TwilioActivePhoneNumbersCommand, TwilioActivePhoneNumbersResponse>
     {
-        private readonly IClientCacheService _clientCacheService;
-        private readonly TwilioConfiguration _twilioConfiguration;
-        private readonly IRequestContext _requestContext;
-
         public TwilioActivePhoneNumbersHandler(IClientCacheService clientCacheService, IOptions<TwilioConfiguration> twilioConfiguration,
-            IRequestContext requestContext)
+            IRequestContext requestContext) : base(clientCacheService, twilioConfiguration, requestContext)
         {
-            _clientCacheService = clientCacheService;
-            _twilioConfiguration = twilioConfiguration.Value;
-            _requestContext = requestContext;
         }
 
-        public async Task<TwilioActivePhoneNumbersResponse> Handle(TwilioActivePhoneNumbersCommand request, CancellationToken cancellationToken)
-        {
-            try
-            {
-                var client = await TwilioRestClientBuilder.BuildAsync(_clientCacheService, _twilioConfiguration, _requestContext.TenantCode)
-                    .ConfigureAwait(false);
-                var numbers = await Twilio.Rest.Api.V2010.Account.IncomingPhoneNumberResource.ReadAsync(client: client).ConfigureAwait(false);
-                return new TwilioActivePhoneNumbersResponse
-                {
-                    Data = numbers.Select(n => new ActivePhoneNumber { Sid = n.Sid, PhoneNumber = n.PhoneNumber?.ToString(), FriendlyName = n.FriendlyName })
-                        .ToList()
-                };
-            }
-            catch (Twilio.Exceptions.TwilioException exception)
-            {
-                return exception.ToResponse<TwilioActivePhoneNumbersResponse>();
-            }
-        }
+        public Task<TwilioActivePhoneNumbersResponse> Handle(TwilioActivePhoneNumbersCommand request, CancellationToken cancellationToken) =>
+            ReadAsync<TwilioActivePhoneNumbersResponse, ActivePhoneNumber>(async client =>
+                (await Twilio.Rest.Api.V2010.Account.IncomingPhoneNumberResource.ReadAsync(client: client).ConfigureAwait(false))
+                .Select(n => new ActivePhoneNumber { Sid = n.Sid, PhoneNumber = n.PhoneNumber?.ToString(), FriendlyName = n.FriendlyName }).ToList());
     }
 }
 
@@ -84,36 +93,16 @@ namespace cyvitix.services.call.TwilioUtilServices.TwilioAllowedCountriesFeature
     {
     }
 
-    public class TwilioAllowedCountriesHandler : IRequestHandler<TwilioAllowedCountriesCommand, TwilioAllowedCountriesResponse>
+    public class TwilioAllowedCountriesHandler : TwilioAccountHandler, IRequestHandler<TwilioAllowedCountriesCommand, TwilioAllowedCountriesResponse>
     {
-        private readonly IClientCacheService _clientCacheService;
-        private readonly TwilioConfiguration _twilioConfiguration;
-        private readonly IRequestContext _requestContext;
-
         public TwilioAllowedCountriesHandler(IClientCacheService clientCacheService, IOptions<TwilioConfiguration> twilioConfiguration,
-            IRequestContext requestContext)
+            IRequestContext requestContext) : base(clientCacheService, twilioConfiguration, requestContext)
         {
-            _clientCacheService = clientCacheService;
-            _twilioConfiguration = twilioConfiguration.Value;
-            _requestContext = requestContext;
         }
 
-        public async Task<TwilioAllowedCountriesResponse> Handle(TwilioAllowedCountriesCommand request, CancellationToken cancellationToken)
-        {
-            try
-            {
-                var client = await TwilioRestClientBuilder.BuildAsync(_clientCacheService, _twilioConfiguration, _requestContext.TenantCode)
-                    .ConfigureAwait(false);
-                var countries = await Twilio.Rest.Voice.V1.DialingPermissions.CountryResource.ReadAsync(client: client).ConfigureAwait(false);
-                return new TwilioAllowedCountriesResponse
-                {
-                    Data = countries.Select(c => new AllowedCountry { IsoCode = c.IsoCode, Name = c.Name }).ToList()
-                };
-            }
-            catch (Twilio.Exceptions.TwilioException exception)
-            {
-                return exception.ToResponse<TwilioAllowedCountriesResponse>();
-            }
-        }
+        public Task<TwilioAllowedCountriesResponse> Handle(TwilioAllowedCountriesCommand request, CancellationToken cancellationToken) =>
+            ReadAsync<TwilioAllowedCountriesResponse, AllowedCountry>(async client =>
+                (await Twilio.Rest.Voice.V1.DialingPermissions.CountryResource.ReadAsync(client: client).ConfigureAwait(false))
+                .Select(c => new AllowedCountry { IsoCode = c.IsoCode, Name = c.Name }).ToList());
     }
 }
