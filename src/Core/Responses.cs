@@ -23,7 +23,10 @@ namespace cyvitix.services.core.Models.Responses.Base
         public static TResponse Fail<TResponse>(ErrorCodes errorCode, string details) where TResponse : Response, new()
         {
             var response = new TResponse { IsError = true };
-            response.Errors.Add(cyvitix.services.core.Models.Error.From(errorCode, details));
+            response.Errors.Add(new cyvitix.services.core.Models.Error
+            {
+                Title = errorCode.ToString(), Details = details, ErrorCode = errorCode.ToString()
+            });
             return response;
         }
     }
@@ -51,9 +54,6 @@ namespace cyvitix.services.core.Models
         public string? Details { get; set; }
 
         public string? ErrorCode { get; set; }
-
-        public static Error From(ErrorCodes errorCode, string details) =>
-            new() { Title = errorCode.ToString(), Details = details, ErrorCode = errorCode.ToString() };
     }
 }
 

@@ -80,10 +80,13 @@ namespace cyvitix.services.call.CallStatusFeature
             }
 
             callRecord.Status = progress.CallStatus;
+            var live = LiveStatuses.Contains(progress.CallStatus);
+            var ended = EndStatuses.Contains(progress.CallStatus);
             var userId = request.UserId ?? callRecord.UserId;
-            var user = await _userRepository.GetFirstOrDefaultAsync(u => u.Id == userId && u.TenantCode == tenantCode && u.IsDeleted == false)
-                .ConfigureAwait(false);
-            if (LiveStatuses.Contains(progress.CallStatus))
+            var user = live || ended
+                ? await _userRepository.GetFirstOrDefaultAsync(u => u.Id == userId && u.TenantCode == tenantCode && u.IsDeleted == false).ConfigureAwait(false)
+                : null;
+            if (live)
             {
                 callRecord.StartTime ??= _timeProvider.UtcNow;
                 if (user != null)
@@ -91,7 +94,7 @@ namespace cyvitix.services.call.CallStatusFeature
                     user.ConnectedCallId = callRecord.Id;
                 }
             }
-            else if (EndStatuses.Contains(progress.CallStatus))
+            else if (ended)
             {
                 callRecord.EndTime = _timeProvider.UtcNow;
                 callRecord.DurationInSeconds = progress.CallDuration > 0
