@@ -98,7 +98,7 @@ namespace cyvitix.services.billing.GetCallRecordsFeature
             }
 
             var from = DateTime.SpecifyKind(request.From, DateTimeKind.Utc);
-            var to = DateTime.SpecifyKind(request.To, DateTimeKind.Utc);
+            var to = DateTime.SpecifyKind(request.To.TimeOfDay == TimeSpan.Zero ? request.To.AddDays(1).AddTicks(-1) : request.To, DateTimeKind.Utc);
             var callRecords = await _callRecordRepository.GetAsync(c => c.TenantCode == tenantCode && c.IsDeleted == false
                 && c.StartTime >= from && c.StartTime <= to).ConfigureAwait(false);
             return new GetCallRecordsResponse

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 using Microsoft.AspNetCore.Mvc.Formatters;
 
 namespace cyvitix.services.host.Helpers
@@ -12,9 +13,16 @@ namespace cyvitix.services.host.Helpers
             SupportedEncodings.Add(Encoding.UTF8);
         }
 
-        protected override bool CanWriteType(Type? type) => type == typeof(string) || type == typeof(XElement);
+        public override Task WriteResponseBodyAsync(OutputFormatterWriteContext context, Encoding selectedEncoding)
+        {
+            if (context.Object is null or string or XElement)
+            {
+                return context.HttpContext.Response.WriteAsync(context.Object?.ToString() ?? string.Empty, selectedEncoding);
+            }
 
-        public override Task WriteResponseBodyAsync(OutputFormatterWriteContext context, Encoding selectedEncoding) =>
-            context.HttpContext.Response.WriteAsync(context.Object?.ToString() ?? string.Empty, selectedEncoding);
+            var sw = new StringWriter();
+            new XmlSerializer(context.Object.GetType()).Serialize(sw, context.Object);
+            return context.HttpContext.Response.WriteAsync(sw.ToString(), selectedEncoding);
+        }
     }
 }

@@ -15,7 +15,7 @@ public class BillingTests
     {
         var tenant = await _app.SeedTenantAsync();
         await _app.UpdateAsync<Client>(tenant.Client.Id, c => c.CostMarkupInDollar = 0.05m);
-        var inRange = await _app.SeedCallAsync(tenant, c => { c.StartTime = new DateTime(2026, 3, 10, 10, 0, 0, DateTimeKind.Utc); c.DurationInSeconds = 61; });
+        var inRange = await _app.SeedCallAsync(tenant, c => { c.StartTime = new DateTime(2026, 3, 31, 10, 0, 0, DateTimeKind.Utc); c.DurationInSeconds = 61; });
         await _app.SeedCallAsync(tenant, c => c.StartTime = new DateTime(2026, 4, 10, 10, 0, 0, DateTimeKind.Utc));
         var client = await _app.ClientAsync(tenant.Code);
 

@@ -54,6 +54,9 @@ public class RoutingTests
         var musicTwiml = await music.Content.ReadAsStringAsync();
         Assert.Contains("number 3 in the queue", musicTwiml);
         Assert.Contains("<Play>http://music.test/wait.mp3</Play>", musicTwiml);
+        var noTeam = await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/wait-music?tenantCode={tenant.Code}&teamId=nope", ("QueuePosition", "3"));
+        Assert.Equal(HttpStatusCode.BadRequest, noTeam.StatusCode);
+        Assert.Contains("DataNotFound", await noTeam.Content.ReadAsStringAsync());
 
         await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/dequeued?tenantCode={tenant.Code}&callRecordId={call.Id}", ("QueueResult", "bridged"), ("QueueTime", "25"));
         var dequeued = await _app.FindAsync<CallRecord>(call.Id);

@@ -106,6 +106,8 @@ public class VoiceWebhookTests
         var incoming = await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/incoming/sip?tenantCode={tenant.Code}",
             ("From", "+447700900777"), ("To", tenant.AnnNumber));
         Assert.Contains($"<Sip>sip:{tenant.Ann.PhoneNumber}@acme.sip.test</Sip>", await incoming.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/incoming/sip?tenantCode={tenant.Code}",
+            ("From", "+447700900777"), ("To", "sip:+441130000002@acme.sip.test"))).StatusCode);
 
         var outgoing = await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/outgoing/sip?tenantCode={tenant.Code}",
             ("From", "sip:1001@acme.sip.test"), ("To", "sip:07700900555@acme.sip.test"), ("SipHeader", "X-Account=42"));
@@ -121,6 +123,9 @@ public class VoiceWebhookTests
         var hold = await client.PostAsync($"/api/v1/twilio/call/hold?callRecordId={call.Id}", null);
         Assert.Contains("<Play loop=\"0\">http://music.test/hold.mp3</Play>", await hold.Content.ReadAsStringAsync());
 
+        var refused = await AppFactory.PostFormAsync(client, $"/api/v1/twilio/call/reconnect?tenantCode={tenant.Code}&callRecordId={call.Id}");
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.True((await _app.FindAsync<CallRecord>(call.Id))!.IsOnHold);
         var reconnect = await AppFactory.PostFormAsync(client,
             $"/api/v1/twilio/call/reconnect?tenantCode={tenant.Code}&userId={tenant.Bob.Id}&callRecordId={call.Id}", ("CallSid", call.RemoteId!));
         Assert.Contains($">{tenant.Bob.Id}</Client>", await reconnect.Content.ReadAsStringAsync());

@@ -36,8 +36,8 @@ namespace cyvitix.services.call.IncomingCallToSipFeature
         public async Task<IncomingCallToSipResponse> Handle(IncomingCallToSipCommand request, CancellationToken cancellationToken)
         {
             var route = await _callRouter.GetRouteAsync(request.TenantCode, request.To).ConfigureAwait(false);
-            var user = await _userRepository.GetFirstOrDefaultAsync(u =>
-                u.Id == route!.UserId && u.TenantCode == request.TenantCode && u.IsDeleted == false).ConfigureAwait(false);
+            var user = route?.UserId == null ? null : await _userRepository.GetFirstOrDefaultAsync(u =>
+                u.Id == route.UserId && u.TenantCode == request.TenantCode && u.IsDeleted == false).ConfigureAwait(false);
             var client = await _clientCacheService.GetClientAsync(request.TenantCode).ConfigureAwait(false);
             if (user == null || string.IsNullOrEmpty(client?.SipEndpoint))
             {

@@ -49,6 +49,11 @@ namespace cyvitix.services.call.TwilioReconnectCall
                 return Response.Fail<TwilioReconnectCallResponse>(ErrorCodes.DataNotFound, $"Call record {request.CallRecordId} was not found.");
             }
 
+            if (string.IsNullOrEmpty(request.UserId) && string.IsNullOrEmpty(request.TeamId) && string.IsNullOrEmpty(request.ExternalPhoneNumber))
+            {
+                return Response.Fail<TwilioReconnectCallResponse>(ErrorCodes.ValidationError, "A user, team or phone number to reconnect to is required.");
+            }
+
             callRecord.IsOnHold = false;
             if (request.CallWasForwarded)
             {
@@ -70,13 +75,9 @@ namespace cyvitix.services.call.TwilioReconnectCall
                     ["tenantCode"] = request.TenantCode, ["reconnectToTeamId"] = request.TeamId, ["callSid"] = request.CallSid, ["from"] = callerId
                 }), Twilio.Http.HttpMethod.Get);
             }
-            else if (!string.IsNullOrEmpty(request.ExternalPhoneNumber))
-            {
-                twiml = _callVoiceTwilioService.DialNumber(request.ExternalPhoneNumber, callerId, _callVoiceTwilioService.StatusCallbackUrl(callRecord));
-            }
             else
             {
-                return Response.Fail<TwilioReconnectCallResponse>(ErrorCodes.ValidationError, "A user, team or phone number to reconnect to is required.");
+                twiml = _callVoiceTwilioService.DialNumber(request.ExternalPhoneNumber!, callerId, _callVoiceTwilioService.StatusCallbackUrl(callRecord));
             }
 
             return new TwilioReconnectCallResponse { Data = twiml };
