@@ -12,6 +12,7 @@ using cyvitix.services.call.DeleteCoachingTipsFeature;
 using cyvitix.services.call.UpdateAICoachingTipsFeature;
 using ConferenceCallStatusFeature = cyvitix.services.call.ConferenceCallStatusFeature;
 using CallStatusFeature = cyvitix.services.call.CallStatusFeature;
+using cyvitix.services.host.Helpers;
 
 namespace cyvitix.services.host.Controllers;
 
@@ -30,12 +31,13 @@ public class CallStatusCallbackController : Controller
 
     /// <summary>
     /// This will be used as a callback endpoint by Twilio to update the call status
-    /// THIS SHOULD NOT BE USED AS AUTHENTICATION IS NOT REQUIRED
+    /// NO BEARER TOKEN IS REQUIRED: TwilioSignatureFilter CHECKS THE TWILIO SIGNATURE WITH THE TENANT'S ACCOUNT TOKEN
     /// THIS IS FOR SKIP FUNCTION ONLY AS THIS WILL NOT HAVE LISTENING ENDPOINTS
     /// </summary>
     /// <param name="callStatusRequest"></param>
     /// <returns></returns>
     [HttpPost("skipFunction")]
+    [TypeFilter(typeof(TwilioSignatureFilter))]
     [ProducesResponseType(typeof(CallStatusFeature.CallStatusResponse), 200)]
     [ProducesResponseType(typeof(CallStatusFeature.CallStatusResponse), 400)]
     [ProducesResponseType(typeof(CallStatusFeature.CallStatusResponse), 500)]
@@ -139,7 +141,7 @@ public class CallStatusCallbackController : Controller
 
     /// <summary>
     /// This will be used as a callback endpoint by Twilio to update the conference call status
-    /// THIS SHOULD NOT BE USED AS AUTHENTICATION IS NOT REQUIRED
+    /// NO BEARER TOKEN IS REQUIRED: TwilioSignatureFilter CHECKS THE TWILIO SIGNATURE WITH THE TENANT'S ACCOUNT TOKEN
     /// THIS IS FOR SKIP FUNCTION ONLY AS THIS WILL NOT HAVE LISTENING ENDPOINTS
     /// </summary>
     /// <param name="userId">userId when executing conference call</param>
@@ -152,6 +154,7 @@ public class CallStatusCallbackController : Controller
     /// <param name="conferenceCallProgressEvent">The form function equivalent of body function. This is required as we are using x-www-form-urlencoded to pass the event data and <see cref="ConferenceCallStatusFeature.ConferenceCallStatusRequest"/> is not used.</param>
     /// <returns></returns>
     [HttpPost("skipConferenceFunction")]
+    [TypeFilter(typeof(TwilioSignatureFilter))]
     [ProducesResponseType(typeof(ConferenceCallStatusFeature.ConferenceCallStatusResponse), 200)]
     [ProducesResponseType(typeof(ConferenceCallStatusFeature.ConferenceCallStatusResponse), 400)]
     [ProducesResponseType(typeof(ConferenceCallStatusFeature.ConferenceCallStatusResponse), 500)]

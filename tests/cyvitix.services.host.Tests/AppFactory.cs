@@ -1,4 +1,7 @@
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Mvc.Testing;
 using CYVITIX.Service.Datastore.Postgres;
 
@@ -44,6 +47,16 @@ public class AppFactory : WebApplicationFactory<Program>
 
     public static Task<HttpResponseMessage> PostFormAsync(HttpClient client, string url, params (string Key, string Value)[] fields) =>
         client.PostAsync(url, new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Key, f.Value))));
+
+    public Task<HttpResponseMessage> PostTwilioFormAsync(Tenant tenant, string url, params (string Key, string Value)[] fields)
+    {
+        var signed = Services.GetRequiredService<IConfiguration>()["TwilioConfig:CallbackUrl"] + url
+            + string.Concat(fields.OrderBy(f => f.Key, StringComparer.Ordinal).Select(f => f.Key + f.Value));
+        var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new FormUrlEncodedContent(fields.Select(f => KeyValuePair.Create(f.Key, f.Value))) };
+        request.Headers.Add("X-Twilio-Signature", Convert.ToBase64String(
+            HMACSHA1.HashData(Encoding.UTF8.GetBytes(tenant.Client.VoipSubAccountToken!), Encoding.UTF8.GetBytes(signed))));
+        return CreateClient().SendAsync(request);
+    }
 
     public async Task<HttpClient> ClientAsync(string tenantCode, string userId = "user-1", string clientId = "web")
     {

@@ -18,18 +18,22 @@ public class StatusCallbackTests
         var client = _app.CreateClient();
         var url = $"/api/v1/callstatus/skipFunction?X-TENANT-CODE={tenant.Code}&callRecordId={call.Id}&userId={tenant.Ann.Id}";
 
-        await AppFactory.PostFormAsync(client, url, ("CallSid", "CA-child"), ("ParentCallSid", call.RemoteId!), ("CallStatus", "in-progress"));
+        var forged = await AppFactory.PostFormAsync(client, url, ("CallSid", call.RemoteId!), ("CallStatus", "completed"), ("CallDuration", "999"));
+        Assert.Equal(HttpStatusCode.Forbidden, forged.StatusCode);
+        Assert.Equal(0, (await _app.FindAsync<CallRecord>(call.Id))!.DurationInSeconds);
+
+        await _app.PostTwilioFormAsync(tenant, url, ("CallSid", "CA-child"), ("ParentCallSid", call.RemoteId!), ("CallStatus", "in-progress"));
         var live = (await _app.FindAsync<CallRecord>(call.Id))!;
         Assert.Equal(("CA-child", "in-progress"), (live.ChildRemoteId!, live.Status!));
         Assert.NotNull(live.StartTime);
         Assert.Equal(call.Id, (await _app.FindAsync<User>(tenant.Ann.Id))!.ConnectedCallId);
 
-        await AppFactory.PostFormAsync(client, url, ("CallSid", call.RemoteId!), ("CallStatus", "completed"), ("CallDuration", "42"));
+        await _app.PostTwilioFormAsync(tenant, url, ("CallSid", call.RemoteId!), ("CallStatus", "completed"), ("CallDuration", "42"));
         var ended = (await _app.FindAsync<CallRecord>(call.Id))!;
         Assert.Equal(("completed", 42), (ended.Status!, ended.DurationInSeconds));
         Assert.Null((await _app.FindAsync<User>(tenant.Ann.Id))!.ConnectedCallId);
 
-        var unknown = await AppFactory.PostFormAsync(client, $"/api/v1/callstatus/skipFunction?X-TENANT-CODE={tenant.Code}&callRecordId=unknown",
+        var unknown = await _app.PostTwilioFormAsync(tenant, $"/api/v1/callstatus/skipFunction?X-TENANT-CODE={tenant.Code}&callRecordId=unknown",
             ("CallSid", "CA-unknown"), ("CallStatus", "completed"));
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
     }
@@ -53,8 +57,10 @@ public class StatusCallbackTests
         var held = (await _app.FindAsync<CallRecord>(call.Id))!;
         Assert.Equal(("CF1", call.Id, true), (held.ConferenceSid!, held.ConferenceName!, held.IsOnHold));
 
-        await AppFactory.PostFormAsync(_app.CreateClient(), $"/api/v1/callstatus/skipConferenceFunction?X-TENANT-CODE={tenant.Code}&callRecordId={call.Id}&callType=Inbound",
-            ("ConferenceSid", "CF1"), ("StatusCallbackEvent", "participant-join"), ("CallSid", "CA-contact-2"));
+        var conferenceUrl = $"/api/v1/callstatus/skipConferenceFunction?X-TENANT-CODE={tenant.Code}&callRecordId={call.Id}&callType=Inbound";
+        var forged = await AppFactory.PostFormAsync(_app.CreateClient(), conferenceUrl, ("ConferenceSid", "CF1"), ("StatusCallbackEvent", "participant-join"), ("CallSid", "CA-forged"));
+        Assert.Equal(HttpStatusCode.Forbidden, forged.StatusCode);
+        await _app.PostTwilioFormAsync(tenant, conferenceUrl, ("ConferenceSid", "CF1"), ("StatusCallbackEvent", "participant-join"), ("CallSid", "CA-contact-2"));
         Assert.Equal("CA-contact-2", (await _app.FindAsync<CallRecord>(call.Id))!.ChildRemoteId);
     }
 
