@@ -31,7 +31,7 @@ namespace cyvitix.services.host.Configuration
             var redisCacheService = serviceProvider.GetRequiredService<IRedisCacheService>();
 
             if (clients != null && clients.Any())
-                redisCacheService.CacheAsync(clients).ConfigureAwait(false);
+                redisCacheService.CacheAsync(clients).GetAwaiter().GetResult();
 
             var tenantSettingsRepo = serviceProvider.GetRequiredService<IEntityRepository<TenantSettings>>();
 
@@ -41,7 +41,7 @@ namespace cyvitix.services.host.Configuration
             {
                 var tenantSettings = tenantSettingsRepo.GetAsync(tenantSetting => tenantSetting.IsDeleted == false).GetAwaiter().GetResult();
                 if (tenantSettings != null && tenantSettings.Any())
-                    redisCacheService.CacheAsync(tenantSettings).ConfigureAwait(false);
+                    redisCacheService.CacheAsync(tenantSettings).GetAwaiter().GetResult();
             }
 
             var licenseRepo = serviceProvider.GetRequiredService<IEntityRepository<License>>();
@@ -50,14 +50,14 @@ namespace cyvitix.services.host.Configuration
             foreach (var license in licenses)
             {
                 var licenseCacheKey = $"{license.TenantCode}.{typeof(License).Name}:{license.LicenseType}";
-                redisCacheService.CacheWithKeyAsync(licenseCacheKey, license).ConfigureAwait(false);
+                redisCacheService.CacheWithKeyAsync(licenseCacheKey, license).GetAwaiter().GetResult();
             }
 
             var userRepo = serviceProvider.GetRequiredService<IEntityRepository<User>>();
 
             var users = userRepo.GetAsync(u => u.IsDeleted == false).GetAwaiter().GetResult();
             if (users != null && users.Any())
-                redisCacheService.CacheAsync(users, null, true).ConfigureAwait(false);
+                redisCacheService.CacheAsync(users, null, true).GetAwaiter().GetResult();
         }
     }
 }

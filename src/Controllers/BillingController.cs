@@ -108,9 +108,9 @@ public class BillingController : Controller
 
         var file = stringBuilder.ToString();
 
-        // The whole CSV is held in memory and converted to ASCII bytes before sending, so memory
+        // The whole CSV is held in memory and converted to UTF-8 bytes before sending, so memory
         // use grows with the size of the date range.
-        var bytes = Encoding.ASCII.GetBytes( file );
+        var bytes = Encoding.UTF8.GetBytes( file );
 
         // The content type is looked up from the ".csv" extension. Passing the file name makes the
         // browser offer the response as a download.
@@ -173,7 +173,7 @@ public class BillingController : Controller
 
         var file = stringBuilder.ToString();
 
-        var bytes = Encoding.ASCII.GetBytes( file );
+        var bytes = Encoding.UTF8.GetBytes( file );
 
         return File( bytes, FileExtensions.GetContentType( ".csv" )!, fileName );
     }

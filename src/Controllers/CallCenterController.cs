@@ -284,8 +284,7 @@ namespace cyvitix.services.host.Controllers
                 userOptions = userOptionsResult.Data;
             }
 
-            // Stays null when includeTeams is false; the null-conditional check below relies on
-            // that.
+            // Stays null when includeTeams is false.
             CallForwardTeamOptionsResponse? teamOptionsResult = null;
             // return both user options and team options
             if (includeTeams)
@@ -307,12 +306,11 @@ namespace cyvitix.services.host.Controllers
                 }
             }
 
-            // The request fails only when the user lookup fails and teams were asked for and the
-            // team lookup also failed. A user-lookup error with includeTeams false is swallowed
-            // and returns 200 with empty Users, and a team error alone is never reported.
+            // The request fails when the user lookup fails and no team lookup succeeded. A team
+            // error alone is never reported.
             if (userOptionsResult.IsError)
             {
-                if (includeTeams && teamOptionsResult?.IsError == true)
+                if (!includeTeams || teamOptionsResult?.IsError == true)
                 {
                     // Only the user lookup's error is passed on; the team error is dropped.
                     return ProcessError(userOptionsResult);

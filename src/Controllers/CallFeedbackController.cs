@@ -43,7 +43,7 @@ public class CallFeedbackController:Controller
         // The topic type is checked here, case-insensitively, against TopicType member names
         // before any command is sent. An unknown type is rejected with a 400 and never reaches the
         // handler. The original string, not the parsed enum, is passed on to the command.
-        if (!Enum.TryParse<TopicType>(request.Type, true, out _))
+        if (!Enum.TryParse<TopicType>(request.Type, true, out var topicType) || !Enum.IsDefined(topicType))
         {
             // This response is built locally, so its HttpStatusCode is not set, unlike responses
             // that come back from the handler.

@@ -533,8 +533,8 @@ public class CallStatusCallbackController : Controller
             result.HttpStatusCode = HttpStatusCode.NotFound.ToString();
             return NotFound(result);
         }
-        result.HttpStatusCode = HttpStatusCode.OK.ToString();
+        result.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
 
-        return Ok(result);
+        return BadRequest(result);
     }
 }

@@ -83,8 +83,8 @@ namespace cyvitix.services.host.Controllers
                 return NotFound(result);
             }
 
-            result.HttpStatusCode = HttpStatusCode.OK.ToString();
-            return Ok(result);
+            result.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
+            return BadRequest(result);
         }
     }
 }

@@ -105,6 +105,10 @@ namespace cyvitix.services.host.Controllers
             };
 
             var saveResponse = await _mediator.Send(saveCommand).ConfigureAwait(false);
+            if (saveResponse.IsError)
+            {
+                return ProcessError(saveResponse);
+            }
             saveResponse.HttpStatusCode = HttpStatusCode.OK.ToString();
             return Ok(saveResponse);
         }
@@ -169,8 +173,8 @@ namespace cyvitix.services.host.Controllers
                 return NotFound(result);
             }
 
-            result.HttpStatusCode = HttpStatusCode.OK.ToString();
-            return Ok(result);
+            result.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
+            return BadRequest(result);
         }
         #endregion Private Methods
 

@@ -255,6 +255,7 @@ public class RocketCellController : ControllerBase
                 var errorResponse = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 var flattenError = errorResponse;
                 _logger.LogError("There was an issue posting the alert. The error is: " + flattenError);
+                return StatusCode((int)response.StatusCode, flattenError);
             }
 
             var result =  await response.Content.ReadAsStringAsync().ConfigureAwait(false);

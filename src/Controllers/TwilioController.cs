@@ -1,6 +1,7 @@
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
+using System.Globalization;
 using System.Net;
 using cyvitix.services.call;
 using cyvitix.services.call.CallAllTeamMembersFeature;
@@ -800,6 +801,11 @@ namespace cyvitix.services.host.Controllers
             };
             var routeDataResponse = await _mediator.Send(query).ConfigureAwait(false);
             _logger.LogInformation("Call Route Meta Response : {@CallRouteMetaResponse}", routeDataResponse);
+            if (routeDataResponse.IsError)
+            {
+                routeDataResponse.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
+                return BadRequest(routeDataResponse);
+            }
             if (routeDataResponse.Data.IsBlocked)
             {
                 return Ok(routeDataResponse);
@@ -811,17 +817,17 @@ namespace cyvitix.services.host.Controllers
                 To = to
             };
             var response = await _mediator.Send(queryCallRouteType).ConfigureAwait(false);
+            if (response.IsError)
+            {
+                response.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
+                return BadRequest(response);
+            }
             routeDataResponse.Data.CallRouteType = response.Data.CallRouteType;
             routeDataResponse.Data.IsTeamHuntGroupEnabled = response.Data.IsTeamHuntGroupEnabled;
             routeDataResponse.Data.TeamAutoAttendantMessage = response.Data.TeamAutoAttendantMessage;
             routeDataResponse.Data.TeamAutoAttendantAudioUrl = response.Data.TeamAutoAttendantAudioUrl;
             routeDataResponse.Data.TeamId = response.Data.TeamId;
             _logger.LogInformation("Call Route Selection Response: {@CallRouteSelectionResponse}", response);
-            if (routeDataResponse.IsError)
-            {
-                routeDataResponse.HttpStatusCode = HttpStatusCode.BadRequest.ToString();
-                return BadRequest(routeDataResponse);
-            }
             return Ok(routeDataResponse);
         }
 
@@ -908,7 +914,7 @@ namespace cyvitix.services.host.Controllers
 
             if (!string.IsNullOrEmpty(toDate))
             {
-                var dtTo = TimeZoneInfo.ConvertTimeToUtc(Convert.ToDateTime(toDate), TimeZoneInfo.Utc);
+                var dtTo = TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(toDate, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal), TimeZoneInfo.Utc);
                 dtTo = dtTo.AddDays(1);
                 toDateVal = dtTo.AddMinutes(-1);
             }
@@ -920,7 +926,7 @@ namespace cyvitix.services.host.Controllers
             var command = new TenantCallAnalyticsCommand
             {
                 TenantCode = tenantCode,
-                FromDate = !string.IsNullOrEmpty(fromDate) ? TimeZoneInfo.ConvertTimeToUtc(Convert.ToDateTime(fromDate), TimeZoneInfo.Utc) : DateTime.UtcNow.AddDays(-7),
+                FromDate = !string.IsNullOrEmpty(fromDate) ? TimeZoneInfo.ConvertTimeToUtc(DateTime.Parse(fromDate, null, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal), TimeZoneInfo.Utc) : DateTime.UtcNow.AddDays(-7),
                 ToDate = toDateVal
             };
             var response = await _mediator.Send(command).ConfigureAwait(false);

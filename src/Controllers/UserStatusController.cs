@@ -36,7 +36,7 @@ namespace cyvitix.services.host.Controllers
             };
             var result = await _mediator.Send(query).ConfigureAwait(false);
 
-            if (request.Available)
+            if (request.Available && !result.IsError)
             {
                 var callWaitingDequeueQuery = new CallWaitingDequeueQuery() { UserId = userId, User = result.Data };
                 var data = await _mediator.Send(callWaitingDequeueQuery).ConfigureAwait(false);
