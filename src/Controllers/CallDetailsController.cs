@@ -146,7 +146,6 @@ public class CallDetailsController : Controller
         }
 
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
-        result.Data = result.Data;
         return Ok(result);
 
     }
@@ -186,7 +185,6 @@ public class CallDetailsController : Controller
         }
 
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
-        result.Data = result.Data;
         return Ok(result);
     }
 

@@ -423,8 +423,7 @@ public class CallStatusCallbackController : Controller
 
         if (result.IsError)
         {
-            var toReturn = await ProcessError(result).ConfigureAwait(false);
-            return toReturn;
+            return await ProcessError(result).ConfigureAwait(false);
         }
 
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
@@ -458,8 +457,7 @@ public class CallStatusCallbackController : Controller
 
         if (result.IsError)
         {
-            var toReturn = await ProcessError(result).ConfigureAwait(false);
-            return toReturn;
+            return await ProcessError(result).ConfigureAwait(false);
         }
 
         result.HttpStatusCode = HttpStatusCode.OK.ToString();
@@ -490,8 +488,7 @@ public class CallStatusCallbackController : Controller
 
         if (result.IsError)
         {
-            var toReturn = await ProcessError(result).ConfigureAwait(false);
-            return toReturn;
+            return await ProcessError(result).ConfigureAwait(false);
         }
 
         result.HttpStatusCode = HttpStatusCode.OK.ToString();

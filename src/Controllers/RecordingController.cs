@@ -140,7 +140,7 @@ namespace cyvitix.services.host.Controllers
         #region Private Methods
         private IActionResult ProcessError<T>(Response<T> result)
         {
-            var success = Enum.TryParse(result.Errors[0].ErrorCode, out ErrorCodes errorCodesEnum);
+            Enum.TryParse(result.Errors[0].ErrorCode, out ErrorCodes errorCodesEnum);
 
             if (errorCodesEnum == ErrorCodes.FATAL_EXCEPTION || errorCodesEnum == ErrorCodes.RECORD_CREATION)
             {

@@ -253,15 +253,14 @@ public class RocketCellController : ControllerBase
             if (!response.IsSuccessStatusCode)
             {
                 var errorResponse = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var flattenError = errorResponse;
-                _logger.LogError("There was an issue posting the alert. The error is: " + flattenError);
-                return StatusCode((int)response.StatusCode, flattenError);
+                _logger.LogError("There was an issue posting the alert. The error is: " + errorResponse);
+                return StatusCode((int)response.StatusCode, errorResponse);
             }
 
             var result =  await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             return Ok(result);
         }
 
-        return BadRequest(("User Not found with number from " + twilioCallHookRequest.From + " to " + twilioCallHookRequest.To).ToString());
+        return BadRequest("User Not found with number from " + twilioCallHookRequest.From + " to " + twilioCallHookRequest.To);
     }
 }

@@ -39,7 +39,7 @@ namespace cyvitix.services.host.Controllers
             if (request.Available && !result.IsError)
             {
                 var callWaitingDequeueQuery = new CallWaitingDequeueQuery() { UserId = userId, User = result.Data };
-                var data = await _mediator.Send(callWaitingDequeueQuery).ConfigureAwait(false);
+                await _mediator.Send(callWaitingDequeueQuery).ConfigureAwait(false);
             }
 
             if (result.IsError)
