@@ -499,13 +499,13 @@ public class ServiceConfigs
             {
                 var tenantCodeSource = Convert.ToString(requestQuery["X-TENANT-CODE"]);
                 var tenantCodeParamSource = Convert.ToString(requestQuery["TenantCode"]);
-                var tenantNumber = string.IsNullOrEmpty(tenantCodeSource) ? tenantCodeParamSource : tenantCodeSource;
-                if (!string.IsNullOrEmpty(tenantCode) && tenantCode != tenantNumber)
+                var requestTenantCode = string.IsNullOrEmpty(tenantCodeSource) ? tenantCodeParamSource : tenantCodeSource;
+                if (!string.IsNullOrEmpty(tenantCode) && tenantCode != requestTenantCode)
                 {
-                    string message = $"Tenant code did not matched for : {tenantCode} with request parameter : {tenantNumber}";
+                    string message = $"Tenant code did not matched for : {tenantCode} with request parameter : {requestTenantCode}";
                     throw new UnauthorizedException(message);
                 }
-                tenantCode = tenantNumber;
+                tenantCode = requestTenantCode;
             }
         }
 

@@ -167,7 +167,7 @@ public class CallDetailsController : Controller
     [ProducesResponseType(typeof(CallOpenAISummaryResponse), 401)]
     [ProducesResponseType(typeof(CallOpenAISummaryResponse), 404)]
     [ProducesResponseType(typeof(CallOpenAISummaryResponse), 500)]
-    public async Task<IActionResult> CallRecordSFSync(
+    public async Task<IActionResult> CreateCallAISummary(
         string callRecordId,
         [FromBody, Required] CallOpenAISummaryRequest request
     )

@@ -38,12 +38,12 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(GetCallListsResponse), 400)]
         public async Task<IActionResult> GetCallLists([FromQuery] string? userId, [FromQuery] bool showAll)
         {
-            IRequest<GetCallListsResponse> createUserQuery = new GetCallListsQuery
+            IRequest<GetCallListsResponse> query = new GetCallListsQuery
             {
                 UserId = userId, 
                 ShowAll = showAll,
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(query).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);
@@ -59,11 +59,11 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(GetCallListByIdResponse), 400)]
         public async Task<IActionResult> GetCallListById([FromRoute] string id)
         {
-            IRequest<GetCallListByIdResponse> createUserQuery = new GetCallListByIdQuery
+            IRequest<GetCallListByIdResponse> query = new GetCallListByIdQuery
             {
                 CallListId = id,
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(query).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);
@@ -79,7 +79,7 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(SearchCallListResponse), 400)]
         public async Task<IActionResult> SearchCallLists([FromQuery] int pageSize = 25, [FromQuery] int pageOffset = 0, [FromQuery] string query = "", [FromQuery] string orderBy = "", [FromQuery] string order = "desc")
         {
-            IRequest<SearchCallListResponse> createUserQuery = new SearchCallListQuery
+            IRequest<SearchCallListResponse> searchQuery = new SearchCallListQuery
             {
                 Query = query,
                 OrderBy = orderBy,
@@ -87,7 +87,7 @@ namespace cyvitix.services.host.Controllers
                 PageSize = pageSize,
                 PageOffset = pageOffset,
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(searchQuery).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);
@@ -103,7 +103,7 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(CreateCallListResponse), 400)]
         public async Task<IActionResult> CreateCallList([FromBody] CreateCallListRequest createCallListRequest)
         {
-            IRequest<CreateCallListResponse> createUserQuery = new CreateCallListCommand
+            IRequest<CreateCallListResponse> command = new CreateCallListCommand
             {
                 Name = createCallListRequest.Name,
                 Filters = createCallListRequest.Filters,
@@ -112,7 +112,7 @@ namespace cyvitix.services.host.Controllers
                 CreatorId = _userContext.UserId,
                 CreatorName = ""
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(command).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);
@@ -128,7 +128,7 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(UpdateCallListResponse), 400)]
         public async Task<IActionResult> UpdateCallList(string id, [FromBody] UpdateCallListRequest updateCallListRequest)
         {
-            IRequest<UpdateCallListResponse> createUserQuery = new UpdateCallListCommand
+            IRequest<UpdateCallListResponse> command = new UpdateCallListCommand
             {
                 Id = id,
                 Name = updateCallListRequest.Name,
@@ -136,7 +136,7 @@ namespace cyvitix.services.host.Controllers
                 ContactIds = updateCallListRequest.ContactIds,
                 SelectAll = updateCallListRequest.SelectAll,
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(command).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);
@@ -152,13 +152,13 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(UpdateCallListWithContactsResponse), 400)]
         public async Task<IActionResult> UpdateCallListWithContacts(string id, [FromBody] UpdateCallListWithContactsRequest updateCallListRequest)
         {
-            IRequest<UpdateCallListWithContactsResponse> createUserQuery = new UpdateCallListWithContactsCommand
+            IRequest<UpdateCallListWithContactsResponse> command = new UpdateCallListWithContactsCommand
             {
                 Id = id,
                 ContactIds = updateCallListRequest.ContactIds,
                 Replace = updateCallListRequest.Replace
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(command).ConfigureAwait(false);
             
             if (result.IsError)
             {
@@ -175,11 +175,11 @@ namespace cyvitix.services.host.Controllers
         [ProducesResponseType(typeof(DeleteCallListResponse), 400)]
         public async Task<IActionResult> DeleteCallList([FromQuery] List<string> ids)
         {
-            IRequest<DeleteCallListResponse> createUserQuery = new DeleteCallListCommand
+            IRequest<DeleteCallListResponse> command = new DeleteCallListCommand
             {
                 Ids = ids,
             };
-            var result = await _mediator.Send(createUserQuery).ConfigureAwait(false);
+            var result = await _mediator.Send(command).ConfigureAwait(false);
             if (result.IsError)
             {
                 return ProcessError(result);

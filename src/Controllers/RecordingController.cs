@@ -28,14 +28,14 @@ namespace cyvitix.services.host.Controllers
         {
             if (!Enum.TryParse(callRecordingRequest.RecordingService, true, out RecordingService recordingServiceEnum))
             {
-                var reponseError = new CallRecordingResponse(new Error()
+                var responseError = new CallRecordingResponse(new Error()
                 {
                     Title = "Argument Exception.",
                     Details = "RecordingService is invalid.",
                     ErrorCode = ErrorCodes.ARG_EXCEPTION.ToString()
                 });
 
-                return BadRequest(reponseError);
+                return BadRequest(responseError);
             }
 
             var command = new CallRecordingCommand
@@ -84,23 +84,23 @@ namespace cyvitix.services.host.Controllers
                 RecordingStartTime = request.RecordingStartTime
             };
 
-            var repsonse = await _mediator.Send(callRecordingExecutorCommand).ConfigureAwait(false);
+            var executorResponse = await _mediator.Send(callRecordingExecutorCommand).ConfigureAwait(false);
 
-            if (repsonse.IsError)
+            if (executorResponse.IsError)
             {
-                return ProcessError(repsonse);
+                return ProcessError(executorResponse);
             }
 
 
             var saveCommand = new CallRecordingCommand()
             {
-                CallRecordId = repsonse.Data.CallRecordId,
-                CallRemoteId = repsonse.Data.CallRemoteId,
-                RecordingRemoteId = repsonse.Data.RecordingRemoteId,
-                DurationInSeconds = repsonse.Data.Duration,
-                RecordingChannels = repsonse.Data.RecordingChannels,
-                RemoteRecordingUrl = repsonse.Data.RemoteRecordingUrl,
-                RecordingStatus = repsonse.Data.RecordingStatus,
+                CallRecordId = executorResponse.Data.CallRecordId,
+                CallRemoteId = executorResponse.Data.CallRemoteId,
+                RecordingRemoteId = executorResponse.Data.RecordingRemoteId,
+                DurationInSeconds = executorResponse.Data.Duration,
+                RecordingChannels = executorResponse.Data.RecordingChannels,
+                RemoteRecordingUrl = executorResponse.Data.RemoteRecordingUrl,
+                RecordingStatus = executorResponse.Data.RecordingStatus,
                 RecordingService = RecordingService.TWILIO
             };
 
