@@ -97,7 +97,7 @@ namespace cyvitix.services.call.twilio.Services
             _twilioConfiguration = twilioConfiguration.Value;
         }
 
-        public System.Threading.Tasks.Task<string> GetHangUpTwilmlAsync() =>
+        public System.Threading.Tasks.Task<string> GetHangUpTwimlAsync() =>
             System.Threading.Tasks.Task.FromResult(new VoiceResponse().Hangup().ToString());
 
         public System.Threading.Tasks.Task<string> GetTwimlForCallRouting(CallRoute data)

@@ -5,7 +5,7 @@ namespace cyvitix.services.call.Services
 {
     public interface ICallVoiceTwilioService
     {
-        Task<string> GetHangUpTwilmlAsync();
+        Task<string> GetHangUpTwimlAsync();
 
         Task<string> GetTwimlForCallRouting(CallRoute data);
 

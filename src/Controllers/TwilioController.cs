@@ -694,7 +694,7 @@ namespace cyvitix.services.host.Controllers
             string content;
             if (data.HangUpCall)
             {
-                content = await _twilioService.GetHangUpTwilmlAsync().ConfigureAwait(false);
+                content = await _twilioService.GetHangUpTwimlAsync().ConfigureAwait(false);
             }
             else
             {
@@ -736,7 +736,7 @@ namespace cyvitix.services.host.Controllers
             string content;
             if (data.HangUpCall)
             {
-                content = await _twilioService.GetHangUpTwilmlAsync().ConfigureAwait(false);
+                content = await _twilioService.GetHangUpTwimlAsync().ConfigureAwait(false);
             }
             else
             {

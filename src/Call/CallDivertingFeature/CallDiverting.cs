@@ -38,7 +38,7 @@ namespace cyvitix.services.call.CallDivertingFeature
         {
             if (request.DialCallStatus == CallStatuses.Completed || string.IsNullOrEmpty(request.To))
             {
-                return new CallDivertingResponse { Data = await _callVoiceTwilioService.GetHangUpTwilmlAsync().ConfigureAwait(false) };
+                return new CallDivertingResponse { Data = await _callVoiceTwilioService.GetHangUpTwimlAsync().ConfigureAwait(false) };
             }
 
             var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);

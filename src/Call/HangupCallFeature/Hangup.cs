@@ -20,6 +20,6 @@ namespace cyvitix.services.call.HangupCallFeature
         }
 
         public async Task<HangupResponse> Handle(HangupCommand request, CancellationToken cancellationToken) =>
-            new() { Data = await _callVoiceTwilioService.GetHangUpTwilmlAsync().ConfigureAwait(false) };
+            new() { Data = await _callVoiceTwilioService.GetHangUpTwimlAsync().ConfigureAwait(false) };
     }
 }

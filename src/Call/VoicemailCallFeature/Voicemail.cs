@@ -51,7 +51,7 @@ namespace cyvitix.services.call.VoicemailCallFeature
         {
             if (request.DialCallStatus == CallStatuses.Completed)
             {
-                return new VoicemailResponse { Data = await _callVoiceTwilioService.GetHangUpTwilmlAsync().ConfigureAwait(false) };
+                return new VoicemailResponse { Data = await _callVoiceTwilioService.GetHangUpTwimlAsync().ConfigureAwait(false) };
             }
 
             var callRecord = await _callRecordRepository.FindByIdAsync(request.TenantCode, request.CallRecordId).ConfigureAwait(false);
